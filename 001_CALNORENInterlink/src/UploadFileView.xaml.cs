@@ -1,0 +1,42 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+
+namespace CALNOREN.Interlink
+{
+    public sealed partial class UploadFileView : UserControl
+    {
+
+        public UploadFileView()
+        {
+            InitializeComponent();
+
+            // wire events to the view model
+            this.Loaded += (s, e) =>
+            {
+                // ViewModel is null when there is no DataContext, so a view loaded without one
+                // throws here.
+                ViewModel.InitializeView(this);
+            };
+
+            this.Unloaded += (s, e) =>
+            {
+                ViewModel.UnintializeView();
+                // Clearing the DataContext after unwiring means a later reload finds no view model
+                // unless one is assigned again.
+                this.DataContext = null;
+            };
+        }
+
+        UploadFileViewModel ViewModel
+        {
+            get
+            {
+                // A cast rather than "as", so a DataContext of another type throws instead of
+                // yielding null.
+                return this.DataContext == null ? null : (UploadFileViewModel)this.DataContext;
+            }
+        }
+    }
+}
