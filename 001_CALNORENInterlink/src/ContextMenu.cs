@@ -3,10 +3,8 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Browser;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Controls.Primitives;
 
 

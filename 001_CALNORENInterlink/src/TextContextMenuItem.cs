@@ -1,4 +1,3 @@
-using CALNOREN.Interlink.Cactus.MVVM;
 namespace CALNOREN.Interlink
 {
     /// <summary>

@@ -6,18 +6,14 @@ namespace CALNOREN.Interlink
     using System.Linq;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
-    using System.Windows.Documents;
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
     using System.Windows.Threading;
-    using System.Windows.Ink;
     using System.Windows.Input;
-    using System.Windows.Media.Animation;
     using System.Threading;
     using System.ComponentModel;
     using System.Collections.ObjectModel;
     using System.Windows;
-    using Controls;
 
     /// <summary>
     /// UploadFileDialog, ChildWindow for uploading multiple files.
