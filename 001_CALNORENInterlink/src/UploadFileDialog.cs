@@ -1601,7 +1601,7 @@ namespace CALNOREN.Interlink
             this.lblResultsMessage.Text = viewModel.StatusFormatted;
 
             // Show results of the transaction without using MessageBox...
-            bool wasCanceled = (viewModel.State == UploadState.Canceled);
+            bool wasCanceled = (viewModel.State == UploadState.Canceled || viewModel.State == UploadState.CanceledDone);
             // When the close button was confirmed during an upload (closeOnCancel), the dialog
             // closes with false and shows no message. A cancel from the Cancel button shows a
             // message instead.

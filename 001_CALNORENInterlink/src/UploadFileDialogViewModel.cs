@@ -425,9 +425,9 @@ namespace CALNOREN.Interlink
             // a new upload.
             if (CompletedCount == Files.Count)
             {
-                // A canceled batch keeps its Canceled state, but the view is still told the upload
-                // has completed.
-                if (State != UploadState.Canceled)
+                // A canceled batch keeps its Canceled (or CanceledDone) state, but the view is still
+                // told the upload has completed.
+                if (State != UploadState.Canceled && State != UploadState.CanceledDone)
                 {
                     if (view.AllowNewUpload)
                     {

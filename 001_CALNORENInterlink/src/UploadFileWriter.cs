@@ -170,6 +170,10 @@ namespace CALNOREN.Interlink
                             {
                                 this.SendNewFile();
                             }
+                            else
+                            {
+                                this.SendCancel();
+                            }
                             break;
                         case Responses.FileAlreadyExists:
                             if (this.fileAlreadyExistsHandler != null)
@@ -207,8 +211,13 @@ namespace CALNOREN.Interlink
         /// <param name="okToOverwrite"></param>
         private void OverwriteFile(bool okToOverwrite)
         {
-            // If the user asked to cancel while the prompt was open, the answer is ignored.
-            if (isCancelRequested) return;
+            // If the user asked to cancel while the prompt was open, the answer is ignored and the
+            // upload is canceled.
+            if (isCancelRequested)
+            {
+                this.SendCancel();
+                return;
+            }
             if (okToOverwrite)
             {
                 this.SendNewFile();

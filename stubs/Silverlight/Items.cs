@@ -34,6 +34,7 @@ namespace System.Windows.Controls
             get { return itemsSource; }
             set
             {
+                if (ReferenceEquals(itemsSource, value)) return;
                 var old = itemsSource as INotifyCollectionChanged;
                 if (old != null) old.CollectionChanged -= OnSourceChanged;
                 itemsSource = value;

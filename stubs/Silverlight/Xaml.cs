@@ -520,7 +520,8 @@ namespace System.Windows.Data
             }
             if (binding.Converter != null)
                 value = binding.Converter.Convert(value, property.PropertyType, binding.ConverterParameter, CultureInfo.CurrentCulture);
-            property.SetValue(target, XamlLoader.Coerce(value, property.PropertyType, null), null);
+            value = XamlLoader.Coerce(value, property.PropertyType, null);
+            if (!Equals(property.GetValue(target, null), value)) property.SetValue(target, value, null);
         }
 
         private void OnSourceChanged(object sender, PropertyChangedEventArgs e)
