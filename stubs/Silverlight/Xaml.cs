@@ -516,7 +516,9 @@ namespace System.Windows.Data
                     listening.Add(notify);
                 }
                 var p = XamlLoader.FindProperty(value.GetType(), step);
-                value = p == null ? null : p.GetValue(value, null);
+                // As Silverlight's bindings do, a source that throws gives no value instead of an error.
+                try { value = p == null ? null : p.GetValue(value, null); }
+                catch (TargetInvocationException) { value = null; }
             }
             if (binding.Converter != null)
                 value = binding.Converter.Convert(value, property.PropertyType, binding.ConverterParameter, CultureInfo.CurrentCulture);
