@@ -429,6 +429,9 @@ namespace CALNOREN.Interlink
         private void ReadChunkResponse(IAsyncResult asynchronousResult)
         {
             var responseString = string.Empty;
+            // This chunk's counts, taken before the next chunk starts and changes them.
+            var total = this.totalBytesSent;
+            var sent = this.bytesSent;
 
             try
             {
@@ -520,7 +523,7 @@ namespace CALNOREN.Interlink
                 var dispatcher = Deployment.Current.Dispatcher;
                 // Progress runs on the UI dispatcher because this callback arrives on a network
                 // thread. It runs on every outcome, including errors.
-                dispatcher.BeginInvoke(() => { fileViewModel.UploadProgress(this.totalBytesSent, this.bytesSent); });
+                dispatcher.BeginInvoke(() => { fileViewModel.UploadProgress(total, sent); });
             }
         }
 
