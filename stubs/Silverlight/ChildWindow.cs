@@ -168,12 +168,6 @@ namespace System.Windows.Media
             return ((UIElement)reference).VisualChildren[childIndex];
         }
 
-        public static DependencyObject GetParent(DependencyObject reference)
-        {
-            var element = reference as UIElement;
-            return element == null ? null : element.VisualParent;
-        }
-
         /// <summary>The popups shown now: open child windows and menus, oldest first.</summary>
         public static IEnumerable<Popup> GetOpenPopups()
         {

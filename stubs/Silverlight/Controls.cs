@@ -40,7 +40,6 @@ namespace System.Windows.Controls
         public Brush BorderBrush { get; set; }
         public Thickness BorderThickness { get; set; }
         public Thickness Padding { get; set; }
-        public double FontSize { get; set; }
         public bool IsEnabled { get; set; }
         public bool IsTabStop { get; set; }
 
@@ -86,10 +85,7 @@ namespace System.Windows.Controls
         }
     }
 
-    public class ContentPresenter : FrameworkElement
-    {
-        public object Content { get; set; }
-    }
+    public class ContentPresenter : FrameworkElement { }
 
     public class ItemsPresenter : FrameworkElement { }
 
@@ -125,12 +121,6 @@ namespace System.Windows.Controls
             }
             AddVisualChild(contentChild);
         }
-    }
-
-    public class ScrollViewer : ContentControl
-    {
-        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
     }
 
     [ContentProperty("Content")]
@@ -191,8 +181,6 @@ namespace System.Windows.Controls
     {
         public string Text { get; set; }
         public Brush Foreground { get; set; }
-        public double FontSize { get; set; }
-        public TextWrapping TextWrapping { get; set; }
     }
 
     public class TextBox : Control
@@ -274,9 +262,7 @@ namespace System.Windows.Controls
             DependencyProperty.RegisterAttached("Top", typeof(double), typeof(Canvas), new PropertyMetadata(0.0));
 
         public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
-        public static void SetLeft(UIElement element, double length) { element.SetValue(LeftProperty, length); }
         public static double GetTop(UIElement element) { return (double)element.GetValue(TopProperty); }
-        public static void SetTop(UIElement element, double length) { element.SetValue(TopProperty, length); }
     }
 
     public sealed class RowDefinition : DependencyObject
@@ -297,8 +283,6 @@ namespace System.Windows.Controls
             DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), null);
         public static readonly DependencyProperty RowSpanProperty =
             DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
-        public static readonly DependencyProperty ColumnSpanProperty =
-            DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
         public Grid()
         {
@@ -329,27 +313,19 @@ namespace System.Windows.Controls.Primitives
         public double VerticalChange { get; private set; }
     }
 
-    public sealed class DragCompletedEventArgs : RoutedEventArgs
-    {
-        internal DragCompletedEventArgs() { }
-    }
-
     public delegate void DragStartedEventHandler(object sender, DragStartedEventArgs e);
     public delegate void DragDeltaEventHandler(object sender, DragDeltaEventArgs e);
-    public delegate void DragCompletedEventHandler(object sender, DragCompletedEventArgs e);
 
     public sealed class Thumb : Control
     {
         public event DragStartedEventHandler DragStarted;
         public event DragDeltaEventHandler DragDelta;
-        public event DragCompletedEventHandler DragCompleted;
 
-        /// <summary>A drag by (dx, dy): DragStarted, one DragDelta, DragCompleted.</summary>
+        /// <summary>A drag by (dx, dy): DragStarted, then one DragDelta.</summary>
         internal void Drag(double dx, double dy)
         {
             if (DragStarted != null) DragStarted(this, new DragStartedEventArgs { OriginalSource = this });
             if (DragDelta != null) DragDelta(this, new DragDeltaEventArgs(dx, dy) { OriginalSource = this });
-            if (DragCompleted != null) DragCompleted(this, new DragCompletedEventArgs { OriginalSource = this });
         }
     }
 

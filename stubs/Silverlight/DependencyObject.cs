@@ -4,34 +4,14 @@ using System.Windows.Threading;
 
 namespace System.Windows
 {
-    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
-
     public class PropertyMetadata
     {
-        public PropertyMetadata(object defaultValue) : this(defaultValue, null) { }
-
-        public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback)
+        public PropertyMetadata(object defaultValue)
         {
             DefaultValue = defaultValue;
-            PropertyChangedCallback = propertyChangedCallback;
         }
 
         public object DefaultValue { get; private set; }
-        internal PropertyChangedCallback PropertyChangedCallback { get; private set; }
-    }
-
-    public sealed class DependencyPropertyChangedEventArgs : EventArgs
-    {
-        internal DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
-        {
-            Property = property;
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public DependencyProperty Property { get; private set; }
-        public object OldValue { get; private set; }
-        public object NewValue { get; private set; }
     }
 
     public sealed class DependencyProperty
@@ -43,7 +23,7 @@ namespace System.Windows
             OwnerType = ownerType;
             object defaultValue = metadata != null ? metadata.DefaultValue
                 : (propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null);
-            Metadata = new PropertyMetadata(defaultValue, metadata != null ? metadata.PropertyChangedCallback : null);
+            Metadata = new PropertyMetadata(defaultValue);
         }
 
         internal string Name { get; private set; }
@@ -75,11 +55,6 @@ namespace System.Windows
             get { return Deployment.Current.Dispatcher; }
         }
 
-        public bool CheckAccess()
-        {
-            return Dispatcher.CheckAccess();
-        }
-
         public object GetValue(DependencyProperty dp)
         {
             object value;
@@ -95,13 +70,6 @@ namespace System.Windows
             Changed(dp, old, value);
         }
 
-        public void ClearValue(DependencyProperty dp)
-        {
-            object old = GetValue(dp);
-            localValues.Remove(dp);
-            Changed(dp, old, GetValue(dp));
-        }
-
         /// <summary>A Style's setter: below a local value, above the default.</summary>
         internal void SetStyleValue(DependencyProperty dp, object value)
         {
@@ -113,8 +81,6 @@ namespace System.Windows
         private void Changed(DependencyProperty dp, object old, object value)
         {
             if (Equals(old, value)) return;
-            if (dp.Metadata.PropertyChangedCallback != null)
-                dp.Metadata.PropertyChangedCallback(this, new DependencyPropertyChangedEventArgs(dp, old, value));
             var handler = ValueChanged;
             if (handler != null) handler(dp);
         }

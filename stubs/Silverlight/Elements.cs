@@ -164,12 +164,6 @@ namespace System.Windows
             return IsLive;
         }
 
-        public void ReleaseMouseCapture()
-        {
-            var handler = LostMouseCapture;
-            if (handler != null) handler(this, new MouseEventArgs(new Point()) { OriginalSource = this });
-        }
-
         /// <summary>Moves focus here: LostFocus goes up the old element's chain, GotFocus up this one's.</summary>
         internal bool TakeFocus()
         {
@@ -254,7 +248,6 @@ namespace System.Windows
         public event SizeChangedEventHandler SizeChanged;
 
         public string Name { get; set; }
-        public object Tag { get; set; }
         public Style Style { get; set; }
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; }
@@ -263,11 +256,6 @@ namespace System.Windows
         public double MinHeight { get; set; }
         public double MaxWidth { get; set; }
         public double MaxHeight { get; set; }
-
-        public DependencyObject Parent
-        {
-            get { return VisualParent; }
-        }
 
         public double Width
         {

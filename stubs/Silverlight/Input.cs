@@ -1,7 +1,7 @@
 // Stand-in for the Silverlight plug-in runtime (not Silverlight itself): keyboard and mouse event types.
 namespace System.Windows.Input
 {
-    public enum Key { None, Tab, Enter, Escape, Space, A, C, V, X, Z }
+    public enum Key { None, Escape, Z }
 
     [Flags]
     public enum ModifierKeys { None = 0, Alt = 1, Control = 2, Shift = 4 }

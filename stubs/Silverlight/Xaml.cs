@@ -240,7 +240,6 @@ namespace System.Windows.Markup
                     case "Path": binding.Path = new PropertyPath(value); break;
                     case "Converter": binding.Converter = (IValueConverter)ConvertMarkup(value, el, typeof(IValueConverter)); break;
                     case "ConverterParameter": binding.ConverterParameter = ConvertMarkup(value, el, typeof(object)); break;
-                    case "Mode": binding.Mode = (BindingMode)Enum.Parse(typeof(BindingMode), value); break;
                     default: throw new XamlParseException("Binding has no " + name);
                 }
             }
@@ -337,7 +336,7 @@ namespace System.Windows
 {
     using System.Windows.Markup;
 
-    public class ResourceDictionary : IEnumerable
+    public class ResourceDictionary
     {
         private readonly Dictionary<object, object> entries = new Dictionary<object, object>();
         private Uri source;
@@ -371,8 +370,6 @@ namespace System.Windows
         {
             return entries.ContainsKey(key) || MergedDictionaries.Any(d => d.Contains(key));
         }
-
-        IEnumerator IEnumerable.GetEnumerator() { return entries.GetEnumerator(); }
     }
 
     public sealed class Setter
@@ -467,8 +464,6 @@ namespace System.Windows.Data
         object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
     }
 
-    public enum BindingMode { OneWay, OneTime, TwoWay }
-
     public sealed class PropertyPath
     {
         public PropertyPath(string path) { Path = path; }
@@ -480,7 +475,6 @@ namespace System.Windows.Data
         public PropertyPath Path { get; set; }
         public IValueConverter Converter { get; set; }
         public object ConverterParameter { get; set; }
-        public BindingMode Mode { get; set; }
     }
 
     /// <summary>One way from the DataContext: follows INotifyPropertyChanged on each object along the path.</summary>
