@@ -187,42 +187,31 @@ namespace System.Windows
         /// <summary>Raises a mouse event here and on each element above until one handles it.</summary>
         internal bool RaiseMouse(string name, MouseButtonEventArgs args)
         {
-            args.OriginalSource = this;
-            for (var e = this; e != null && !args.Handled; e = e.VisualParent)
+            return BubbleUntilHandled(args, () => args.Handled, e =>
             {
-                MouseButtonEventHandler handler = null;
-                switch (name)
-                {
-                    case "MouseLeftButtonDown": handler = e.MouseLeftButtonDown; break;
-                    case "MouseLeftButtonUp": handler = e.MouseLeftButtonUp; break;
-                    case "MouseRightButtonDown": handler = e.MouseRightButtonDown; break;
-                    case "MouseRightButtonUp": handler = e.MouseRightButtonUp; break;
-                }
+                var handler = name == "MouseLeftButtonDown" ? e.MouseLeftButtonDown
+                    : name == "MouseLeftButtonUp" ? e.MouseLeftButtonUp
+                    : name == "MouseRightButtonDown" ? e.MouseRightButtonDown
+                    : name == "MouseRightButtonUp" ? e.MouseRightButtonUp : null;
                 if (handler != null) handler(e, args);
-            }
-            return args.Handled;
+            });
         }
 
         internal bool RaiseKeyUp(KeyEventArgs args)
         {
-            args.OriginalSource = this;
-            for (var e = this; e != null && !args.Handled; e = e.VisualParent)
-            {
-                var handler = e.KeyUp;
-                if (handler != null) handler(e, args);
-            }
-            return args.Handled;
+            return BubbleUntilHandled(args, () => args.Handled, e => { if (e.KeyUp != null) e.KeyUp(e, args); });
         }
 
         internal bool RaiseDrop(DragEventArgs args)
         {
+            return BubbleUntilHandled(args, () => args.Handled, e => { if (e.Drop != null && e.AllowDrop) e.Drop(e, args); });
+        }
+
+        private bool BubbleUntilHandled(RoutedEventArgs args, Func<bool> handled, Action<UIElement> raise)
+        {
             args.OriginalSource = this;
-            for (var e = this; e != null && !args.Handled; e = e.VisualParent)
-            {
-                var handler = e.Drop;
-                if (handler != null && e.AllowDrop) handler(e, args);
-            }
-            return args.Handled;
+            for (var e = this; e != null && !handled(); e = e.VisualParent) raise(e);
+            return handled();
         }
     }
 
