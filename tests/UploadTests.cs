@@ -233,25 +233,53 @@ namespace CALNOREN.Interlink.Tests
             Start(page);
             var local = Folder();
             var files = new[] { MakeFile(local, "big1.bin", 20 << 20), MakeFile(local, "big2.bin", 20 << 20), MakeFile(local, "small.txt", 1000) };
-            var shown = User();
-            var (dialog, report) = UI(() => { var d = UploadFileDialog.Show(files, 2, true, true); return (d, new Report(d)); });
 
-            WaitFor(() => dialog.Files.Count(f => f.State == FileStates.Uploading) == 2, 10000);
-            UserInput.Click(Find<Button>(dialog, "btnCancel"));
-            WaitCompleted(report);
+            foreach (var allowNewUpload in new[] { true, false })
+            {
+                var shown = User();
+                var (dialog, report) = UI(() =>
+                {
+                    var d = allowNewUpload ? UploadFileDialog.Show(files, 2, true, true) : UploadFileDialog.UploadFiles(files);
+                    return (d, new Report(d));
+                });
 
-            Assert.All(UI(() => dialog.Files.ToList()), f => Assert.Equal(FileStates.Canceled, f.State));
-            Assert.Equal(UploadState.Canceled, UI(() => dialog.State));
-            Assert.Equal("Upload was canceled", UI(() => Find<TextBlock>(dialog, "lblResultsMessage").Text));
-            Assert.Contains("[MessageBox] Upload Canceled: Upload was canceled ...", shown.ToString());
-            Assert.Empty(Partials(uploads));
-            Assert.Empty(Directory.GetFiles(uploads));
+                WaitFor(() => dialog.Files.Count(f => f.State == FileStates.Uploading) == 2, 10000);
+                UserInput.Click(Find<Button>(dialog, "btnCancel"));
+                WaitCompleted(report);
 
-            // After a canceled run the Cancel button closes the dialog with false.
-            UserInput.Click(Find<Button>(dialog, "btnCancel"));
-            Assert.False(UI(() => dialog.DialogResult));
-            Assert.Equal("Closed", report.Events.Last());
-            Assert.Null(Shown<UploadFileDialog>());
+                Assert.All(UI(() => dialog.Files.ToList()), f => Assert.Equal(FileStates.Canceled, f.State));
+                Assert.Equal(allowNewUpload ? UploadState.Canceled : UploadState.CanceledDone, UI(() => dialog.State));
+                Assert.Equal("Upload was canceled", UI(() => Find<TextBlock>(dialog, "lblResultsMessage").Text));
+                Assert.Contains("[MessageBox] Upload Canceled: Upload was canceled ...", shown.ToString());
+                Assert.Empty(Partials(uploads));
+                Assert.Empty(Directory.GetFiles(uploads));
+
+                // After a canceled run the Cancel button closes the dialog with false.
+                UserInput.Click(Find<Button>(dialog, "btnCancel"));
+                Assert.False(UI(() => dialog.DialogResult));
+                Assert.Equal("Closed", report.Events.Last());
+                Assert.Null(Shown<UploadFileDialog>());
+            }
+        }
+
+        [Fact]
+        public void NullMetadataCallbackAndHandlerKeyUseTheDefaults()
+        {
+            var (page, uploads) = Server();
+            Start(page);
+            var local = Folder();
+            User();
+            foreach (var upload in new Func<FileInfo, UploadFileDialog>[] {
+                file => UploadFileDialog.UploadFiles(new[] { file }, null, null, null),
+                file => UploadFileDialog.UploadFiles("/FileUpload.ashx", new[] { file }, null) })
+            {
+                var file = MakeFile(local, "null" + Directory.GetFiles(uploads).Length + ".txt", 2000);
+                var (dialog, report) = UI(() => { var d = upload(file); return (d, new Report(d)); });
+                WaitCompleted(report);
+                Assert.Equal(FileStates.Finished, File(dialog, file.Name).State);
+                Assert.True(SameBytes(file, uploads), file.Name + " arrived intact");
+                Close(dialog);
+            }
         }
 
         [Fact]

@@ -111,19 +111,13 @@ namespace CALNOREN.Interlink
             DefaultStyleKey = typeof(UploadFileDialog);
 
             viewModel = new UploadFileDialogViewModel(this);
-            if (null != getMetadataCallback)
-            {
-                viewModel.GetMetadata = getMetadataCallback;
-            }
+            viewModel.GetMetadata = getMetadataCallback ?? DefaultGetMetadataCallback;
 
             if (!string.IsNullOrEmpty(folderName))
             {
                 FolderName = folderName;
             }
-            if (!string.IsNullOrEmpty(handlerKey))
-            {
-                HandlerKey = handlerKey;
-            }
+            HandlerKey = string.IsNullOrEmpty(handlerKey) ? DefaultHandlerKey : handlerKey;
 
             viewModel.PropertyChanged += viewModel_PropertyChanged;
 
@@ -1957,7 +1951,7 @@ namespace CALNOREN.Interlink
         {
             // Cancel closes with false after a cancelled run, cancels a run in progress without
             // closing, and closes with true in any other state.
-            if (viewModel.State == UploadState.Canceled)
+            if (viewModel.State == UploadState.Canceled || viewModel.State == UploadState.CanceledDone)
             {
                 DialogResult = false;
             }
