@@ -67,7 +67,8 @@ namespace CALNOREN.Interlink.Tests
             Assert.Equal("c.txt:Ready", States(single));
             Assert.Equal(UploadState.PendingSingleFile, UI(() => single.State));
 
-            var failed = Open(null, MakeFile(folder, "setup.exe", 10));
+            var failed = Open(null, MakeFile(folder, "Setup.EXE", 10));
+            Assert.Equal("Setup.EXE:Error(Requested file not allowed.)", States(failed));
             Assert.Equal(UploadState.PartialComplete, UI(() => failed.State));
         }
 
@@ -161,6 +162,15 @@ namespace CALNOREN.Interlink.Tests
             WaitFor(() => Shown<DebugMessageDialog>() != null);
             Assert.Equal("a.txt", UI(() => Shown<DebugMessageDialog>().Message));
             Assert.Null(Shown<UploadFileDetail>());
+
+            // The host hides the dialog and shows it again: its rows are loaded again and still open their detail.
+            var shownAgain = Open(null);
+            UserInput.Drop(Find<ListBox>(shownAgain, "FileList"), MakeFile(folder, "c.txt", 30));
+            UI(() => { var popup = VisualTreeHelper.GetOpenPopups().Single(p => p.Child == shownAgain); popup.IsOpen = false; popup.IsOpen = true; });
+            UserInput.Mouse(Row(shownAgain, "c.txt"), "MouseLeftButtonUp", new Point(5, 5));
+            UserInput.Mouse(Row(shownAgain, "c.txt"), "MouseLeftButtonUp", new Point(5, 5));
+            WaitFor(() => Shown<UploadFileDetail>() != null);
+            Assert.Equal("c.txt", UI(() => Find<TextBlock>(Shown<UploadFileDetail>(), "txtFileName").Text));
         }
 
         [Fact]
@@ -237,6 +247,16 @@ namespace CALNOREN.Interlink.Tests
             Assert.Equal((false, true, true), UI(() => (MenuItem("Cancel").IsEnabled, MenuItem("Remove").IsEnabled, MenuItem("View Info").IsEnabled)));
             UserInput.Mouse(All<Canvas>(UI(() => VisualTreeHelper.GetOpenPopups().Last())).First(), "MouseLeftButtonDown", new Point(900, 700));
             Assert.False(MenuOpen());
+
+            // A host's own menu opens again after it has closed, and runs the same item each time it is picked.
+            int runs = 0;
+            var menu = UI(() => { var m = new ContextMenu(dialog); m.MenuItems.Add(new TextContextMenuItem { Text = "Run", Execute = () => runs++ }); return m; });
+            foreach (var expected in new[] { 1, 2 })
+            {
+                UI(() => menu.Show(new Point(5, 5)));
+                UserInput.Click(MenuItem("Run"));
+                Assert.Equal((false, expected), (MenuOpen(), runs));
+            }
 
             UserInput.Mouse(Row(dialog, "b.exe"), "MouseRightButtonUp", new Point(5, 5));
             Assert.Equal((false, false, true), UI(() => (MenuItem("Cancel").IsEnabled, MenuItem("Remove").IsEnabled, MenuItem("View Info").IsEnabled)));

@@ -51,18 +51,18 @@ namespace CALNOREN.Interlink
 
 
         /// <summary>
-        /// Acts as a toggle while a popup exists: a second call hides the menu and returns without
-        /// showing it at the new position.
+        /// Acts as a toggle while the menu is open: a second call hides the menu and returns
+        /// without showing it at the new position.
         /// </summary>
         public void Show(Point currentMousePosition)
         {
-            // The field is never cleared after hiding, so once the menu has been shown, every
-            // later call only hides it again.
-            if (popup != null)
+            if (popup != null && popup.IsOpen)
             {
                 HidePopup();
                 return;
             }
+            // A closed menu is shown again at the new position; the list leaves the old popup.
+            if (popup != null) ((Border)ctxView.Parent).Child = null;
             popup = Initialize(currentMousePosition);
             popup.IsOpen = true;
         }
@@ -137,6 +137,8 @@ namespace CALNOREN.Interlink
             ContextMenuItem item = ctxView.SelectedItem as ContextMenuItem;
             if (item != null)
             {
+                // Clearing the selection lets the same item be picked again the next time.
+                ctxView.SelectedItem = null;
                 item.FireClickAndExecute();
             }
         }

@@ -26,9 +26,9 @@ namespace CALNOREN.Interlink
                     return "0 sec";
                 }
 
-                if (timeSpan.Hours > 0)
+                if ((int)timeSpan.TotalHours > 0)
                 {
-                    return string.Format("{0:00} hrs  {1:00} min  {2:00} sec", timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
+                    return string.Format("{0:00} hrs  {1:00} min  {2:00} sec", (int)timeSpan.TotalHours, timeSpan.Minutes, timeSpan.Seconds);
                 }
                 if (timeSpan.Minutes > 0)
                 {

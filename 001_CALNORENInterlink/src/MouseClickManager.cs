@@ -35,6 +35,7 @@ namespace CALNOREN.Interlink
         }
 
         private bool Clicked { get; set; }
+        private Thread Timer { get; set; }
         public Control Control { get; set; }
         public int Timeout { get; set; }
 
@@ -51,8 +52,9 @@ namespace CALNOREN.Interlink
                 {
                     Clicked = true;
                     // Each first click starts its own thread that sleeps for Timeout and then
-                    // fires Click, unless a second click has cleared the flag by then.
-                    new Thread(ResetThread).Start(e);
+                    // fires Click, unless a second click has cleared the flag or a later first
+                    // click has started a newer thread by then.
+                    (Timer = new Thread(ResetThread)).Start(e);
                 }
             }
         }
@@ -62,7 +64,7 @@ namespace CALNOREN.Interlink
             Thread.Sleep(Timeout);
             lock (this)
             {
-                if (Clicked)
+                if (Clicked && Timer == Thread.CurrentThread)
                 {
                     Clicked = false;
                     OnClick(this, (MouseButtonEventArgs)state);

@@ -68,8 +68,9 @@ namespace CALNOREN.Interlink
             {
                 // Resuming after a stop shifts the start forward by the paused interval, so the
                 // pause is not counted. Example: start 1000, stop 3000, resume 5000 gives a start
-                // of 3000.
+                // of 3000. The stop tick is cleared so Elapsed reads the current tick again.
                 this.startTickCount += (Environment.TickCount - this.endTickCount);
+                this.endTickCount = 0;
                 return;
             }
             this.startTickCount = Environment.TickCount;

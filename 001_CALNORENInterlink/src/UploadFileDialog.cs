@@ -1357,15 +1357,15 @@ namespace CALNOREN.Interlink
                 return;
             }
             // When UploadUri was never set, DefaultUploadUri is resolved here on first use.
-            // _uploadUri is assigned before the resolve, so if resolving fails, later calls skip
-            // this block and never set viewModel.UploadUri.
+            // _uploadUri is assigned only after the resolve succeeds, so a failed resolve is tried
+            // again on the next call.
             if (string.IsNullOrEmpty(_uploadUri))
             {
-                _uploadUri = DefaultUploadUri;
                 Uri resolvedUri = null;
                 try
                 {
-                    resolvedUri = FileQuery.ResolveUrl(_uploadUri);
+                    resolvedUri = FileQuery.ResolveUrl(DefaultUploadUri);
+                    _uploadUri = DefaultUploadUri;
                 }
                 catch (Exception ex)
                 {
@@ -1456,12 +1456,11 @@ namespace CALNOREN.Interlink
                     }
                 }
                 // The list is rebuilt from ExcludeFileExtension for every file, so a change to the
-                // property takes effect on the next file added. The match is exact and
-                // case-sensitive against FileInfo.Extension, so ".EXE" does not match ".exe", and
-                // a file without an extension never matches unless the list has an empty entry
-                // (for example from "||").
+                // property takes effect on the next file added. The match ignores case against
+                // FileInfo.Extension, so ".EXE" matches ".exe", and a file without an extension
+                // never matches unless the list has an empty entry (for example from "||").
                 excludedExt = new List<string>(ExcludeFileExtension.Split('|'));
-                if (excludedExt.Contains(file.Extension))
+                if (excludedExt.Contains(file.Extension, StringComparer.OrdinalIgnoreCase))
                 {
                     ShowFileRestricted(fileName);
                     UploadFileViewModel.CreateAsFailed(viewModel, file, "Requested file not allowed.");

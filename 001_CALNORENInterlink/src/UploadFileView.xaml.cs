@@ -21,9 +21,9 @@ namespace CALNOREN.Interlink
             this.Unloaded += (s, e) =>
             {
                 ViewModel.UnintializeView();
-                // Clearing the DataContext after unwiring means a later reload finds no view model
-                // unless one is assigned again.
-                this.DataContext = null;
+                // Clearing the DataContext after unwiring lets a later reload inherit the view
+                // model again from the row it is in.
+                this.ClearValue(DataContextProperty);
             };
         }
 

@@ -584,10 +584,11 @@ namespace CALNOREN.Interlink
             catch (Exception ex)
             {
                 this.WriteDebugLine(ex.ToString());
+                // A failed complete request leaves the file unfinished on the handler.
+                this.SetFileError(ex);
+                return;
             }
 
-            // Finishes even if reading the response failed. In that case the result is an empty
-            // string.
             this.SetFileFinished(responseString);
         }
 

@@ -70,6 +70,16 @@ namespace System.Windows
             Changed(dp, old, value);
         }
 
+        public void ClearValue(DependencyProperty dp)
+        {
+            object old = GetValue(dp);
+            localValues.Remove(dp);
+            Changed(dp, old, GetValue(dp));
+            OnValueCleared(dp);
+        }
+
+        internal virtual void OnValueCleared(DependencyProperty dp) { }
+
         /// <summary>A Style's setter: below a local value, above the default.</summary>
         internal void SetStyleValue(DependencyProperty dp, object value)
         {

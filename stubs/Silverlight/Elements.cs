@@ -280,7 +280,12 @@ namespace System.Windows
 
         internal bool HasResources { get { return resources != null; } }
 
-        /// <summary>Set here, or inherited from the element above.</summary>
+        public static readonly DependencyProperty DataContextProperty =
+            DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), null);
+
+        public DependencyObject Parent { get { return VisualParent; } }
+
+        /// <summary>Set here, or inherited from the element above; ClearValue goes back to inheriting.</summary>
         public object DataContext
         {
             get
@@ -295,6 +300,14 @@ namespace System.Windows
                 hasDataContext = true;
                 DataContextMayHaveChanged();
             }
+        }
+
+        internal override void OnValueCleared(DependencyProperty dp)
+        {
+            if (dp != DataContextProperty) return;
+            dataContext = null;
+            hasDataContext = false;
+            DataContextMayHaveChanged();
         }
 
         internal override void OnParentChanged()
