@@ -55,7 +55,7 @@ namespace CALNOREN.Interlink
             throw new NotImplementedException();
         }
 
-        internal string CovertToString(double value)
+        internal string ConvertToString(double value)
         {
             if (value < 1024)
             {

@@ -26,7 +26,7 @@ namespace CALNOREN.Interlink
             throw new NotImplementedException();
         }
 
-        internal string CovertToString(double value)
+        internal string ConvertToString(double value)
         {
             return string.Format("{0} %", value);
         }

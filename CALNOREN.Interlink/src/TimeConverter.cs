@@ -48,7 +48,7 @@ namespace CALNOREN.Interlink
 
         #endregion
 
-        internal string CovertToString(double value)
+        internal string ConvertToString(double value)
         {
             TimeSpan timeSpan = TimeSpan.FromSeconds(value);
 

@@ -20,7 +20,7 @@ namespace CALNOREN.Interlink
 
             this.Unloaded += (s, e) =>
             {
-                ViewModel.UnintializeView();
+                ViewModel.UninitializeView();
                 // Clearing the DataContext after unwiring lets a later reload inherit the view
                 // model again from the row it is in.
                 this.ClearValue(DataContextProperty);

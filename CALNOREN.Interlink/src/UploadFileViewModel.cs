@@ -72,7 +72,7 @@ namespace CALNOREN.Interlink
             
         }
 
-        internal void UnintializeView()
+        internal void UninitializeView()
         {
             this.ownerViewModel.Invoke(UnsubscribeToEvents);
         }
@@ -374,7 +374,7 @@ namespace CALNOREN.Interlink
         {
             get
             {
-                var fileLengthString = new ByteConverter().CovertToString(FileLength);
+                var fileLengthString = new ByteConverter().ConvertToString(FileLength);
                 return FileName + "  ( " + fileLengthString + " )";
             }
         }
