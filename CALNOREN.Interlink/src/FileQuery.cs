@@ -36,14 +36,14 @@ namespace CALNOREN.Interlink
 
         public static string CreateUploadFileQuery(string handler, Guid jobId, string fileName, FileQueryCommand command)
         {
-            string encryptedQuery = GetEncodedQuery(handler, jobId.ToString(), fileName, command.ToString());
-            return string.Format(uploadTemplate, encryptedQuery);
+            string encodedQuery = GetEncodedQuery(handler, jobId.ToString(), fileName, command.ToString());
+            return string.Format(uploadTemplate, encodedQuery);
         }
 
         public static string CreateDownloadFileQuery(string handler, Guid jobId, string fileName, FileQueryCommand command)
         {
-            string encryptedQuery = GetEncodedQuery(handler, jobId.ToString(), fileName, command.ToString());
-            return string.Format(downloadTemplate, encryptedQuery);
+            string encodedQuery = GetEncodedQuery(handler, jobId.ToString(), fileName, command.ToString());
+            return string.Format(downloadTemplate, encodedQuery);
         }
 
         /// <summary>
@@ -92,18 +92,16 @@ namespace CALNOREN.Interlink
         /// <returns>The Base64 and URL encoded query.</returns>
         private static string GetEncodedQuery(string queryString)
         {
-            string encryptedString = string.Empty;
-
             // hash query
             byte[] plainText = Encoding.UTF8.GetBytes(queryString);
             HashAlgorithm hashAlgorithm = new SHA1Managed();
-            byte[] encryptedQuery = hashAlgorithm.ComputeHash(plainText);
+            byte[] queryHash = hashAlgorithm.ComputeHash(plainText);
 
-            byte[] combinedQuery = new byte[plainText.Length + encryptedQuery.Length];
+            byte[] combinedQuery = new byte[plainText.Length + queryHash.Length];
             Array.Copy(plainText, combinedQuery, plainText.Length);
-            Array.Copy(encryptedQuery, 0, combinedQuery, plainText.Length, encryptedQuery.Length);
-            encryptedString = Convert.ToBase64String(combinedQuery);
-            return HttpUtility.UrlEncode(encryptedString);
+            Array.Copy(queryHash, 0, combinedQuery, plainText.Length, queryHash.Length);
+            string encodedString = Convert.ToBase64String(combinedQuery);
+            return HttpUtility.UrlEncode(encodedString);
         }
 
         #endregion
