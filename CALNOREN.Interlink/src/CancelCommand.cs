@@ -30,8 +30,8 @@ namespace CALNOREN.Interlink
 
         private void OnCanExecuteChanged()
         {
-            EventHandler Handler = CanExecuteChanged;
-            if (Handler != null) Handler(this, EventArgs.Empty);
+            EventHandler handler = CanExecuteChanged;
+            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         public void Execute(object parameter)

@@ -1493,9 +1493,9 @@ namespace CALNOREN.Interlink
                     UploadFileViewModel.CreateAsFailed(viewModel, file, "File is empty.");
                     return false;
                 }
-                UploadFileViewModel er = new UploadFileViewModel();
-                er.Initialize(viewModel, file);
-                viewModel.Files.Add(er);
+                UploadFileViewModel fileViewModel = new UploadFileViewModel();
+                fileViewModel.Initialize(viewModel, file);
+                viewModel.Files.Add(fileViewModel);
                 return true;
             }
             catch
@@ -1862,10 +1862,10 @@ namespace CALNOREN.Interlink
                 {
                     return;
                 }
-                var tmp = e.Data.GetData(DataFormats.FileDrop) as FileInfo[];
-                if (tmp != null && tmp.Length > 0)
+                var droppedFiles = e.Data.GetData(DataFormats.FileDrop) as FileInfo[];
+                if (droppedFiles != null && droppedFiles.Length > 0)
                 {
-                    AddFiles(tmp);
+                    AddFiles(droppedFiles);
                 }
 
                 if (count == 0 && FileList.Items.Count > 0)
