@@ -22,7 +22,7 @@ namespace CALNOREN.Interlink
         {
             get
             {
-                return (this.ElapsedTicks / 10000L);
+                return (this.ElapsedTicks / TimeSpan.TicksPerMillisecond);
             }
         }
 

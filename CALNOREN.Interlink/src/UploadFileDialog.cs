@@ -221,7 +221,7 @@ namespace CALNOREN.Interlink
         /// Maximum file size allowed. Enforced for in-browser upload.
         /// </summary>
         public static readonly DependencyProperty MaxFileSizeKBProperty =
-            DependencyProperty.Register("MaxFileSizeKB", typeof(int), typeof(UploadFileDialog), new PropertyMetadata(2147483647));
+            DependencyProperty.Register("MaxFileSizeKB", typeof(int), typeof(UploadFileDialog), new PropertyMetadata(int.MaxValue));
 
         /// <summary>
         /// Maximum file size allowed in Kb. Enforced for in-browser upload.
@@ -525,7 +525,7 @@ namespace CALNOREN.Interlink
                     {
                         // If the template has not been applied yet, only the field is stored;
                         // FormatTemplate applies it later.
-                        TitleImage.Visibility = Visibility.Collapsed;;
+                        TitleImage.Visibility = Visibility.Collapsed;
                     }
                     else
                     {
@@ -818,7 +818,7 @@ namespace CALNOREN.Interlink
             {
                 if (!this.IsTitleImageVisible)
                 {
-                    TitleImage.Visibility = Visibility.Collapsed; ;
+                    TitleImage.Visibility = Visibility.Collapsed;
                 }
                 else
                 {
@@ -1733,8 +1733,8 @@ namespace CALNOREN.Interlink
 
         private void LeftResize(double change)
         {
-            newLeft += (1 * change);
-            newWidth += ((-1) * change);
+            newLeft += change;
+            newWidth -= change;
 
             // Moving past that limit pins both left and width at their minimum. newLeft and
             // newWidth keep accumulating, so dragging back moves the edge again only after the
@@ -1762,8 +1762,8 @@ namespace CALNOREN.Interlink
 
         private void TopResize(double change)
         {
-            newHeight += ((-1) * change);
-            newTop += (1 * change);
+            newHeight -= change;
+            newTop += change;
 
             if (newTop > originalTop)
             {
@@ -1784,7 +1784,7 @@ namespace CALNOREN.Interlink
 
         private void RightResize(double change)
         {
-            newWidth += (1 * change);
+            newWidth += change;
             // The running value is kept separately from the clamped width, so dragging below the
             // minimum and then back does not jump.
             if (newWidth < minWidth)
@@ -1804,7 +1804,7 @@ namespace CALNOREN.Interlink
 
         private void BottomResize(double change)
         {
-            newHeight += (1 * change);
+            newHeight += change;
             if (newHeight < minHeight)
             {
                 contentGrid.Height = minHeight;

@@ -35,7 +35,7 @@ namespace CALNOREN.Interlink
         #endregion
 
         const double defaultWidth = 215;
-        double fileNameWidth = 215;
+        double fileNameWidth = defaultWidth;
         internal UploadFileDialog view;
         ChildWindow fileDetail;
         internal Dispatcher dispatcher;
