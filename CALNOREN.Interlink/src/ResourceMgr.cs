@@ -80,7 +80,7 @@ namespace CALNOREN.Interlink
             }
             // SetSource reads the stream before returning, so disposing the stream afterwards is
             // allowed and the image keeps its data.
-            using (Stream s = stream)
+            using (stream)
             {
                 BitmapImage image = new BitmapImage();
                 image.SetSource(stream);
@@ -99,7 +99,7 @@ namespace CALNOREN.Interlink
             {
                 return null;
             }
-            using (Stream s = stream)
+            using (stream)
             {
                 BitmapImage image = new BitmapImage();
                 image.SetSource(stream);

@@ -88,7 +88,9 @@ namespace CALNOREN.Interlink
                 RadialGradientBrush r = mainBackground.Background as RadialGradientBrush;
                 r.GradientStops[0].Color = Color.FromArgb(bkfocusAlpha, Background.Color.R, Background.Color.G, Background.Color.B);
             }
-            Focus();if (btnClose != null) btnClose.Focus();
+            Focus();
+            if (btnClose != null)
+                btnClose.Focus();
         }
     }
 }

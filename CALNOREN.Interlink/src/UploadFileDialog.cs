@@ -770,7 +770,7 @@ namespace CALNOREN.Interlink
         /// <summary>
         /// (old form) Launches the Upload dialog.
         /// </summary>
-        public void Show()
+        public new void Show()
         {
             base.Show();
         }

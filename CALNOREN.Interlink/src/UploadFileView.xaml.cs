@@ -33,7 +33,7 @@ namespace CALNOREN.Interlink
             {
                 // A cast rather than "as", so a DataContext of another type throws instead of
                 // yielding null.
-                return this.DataContext == null ? null : (UploadFileViewModel)this.DataContext;
+                return (UploadFileViewModel)this.DataContext;
             }
         }
     }

@@ -561,7 +561,6 @@ namespace CALNOREN.Interlink
 
             if (menuItems.Count > 0)
             {
-                this.contextMenu = null;
                 this.contextMenu = new ContextMenu(this.ownerViewModel.view);
                 
                 foreach (var menuItem in menuItems)

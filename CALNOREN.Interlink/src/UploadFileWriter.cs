@@ -446,7 +446,6 @@ namespace CALNOREN.Interlink
                     responseString = streamReader.ReadToEnd();
                     streamReader.Close();
                     httpWebResponse.Close();
-                    httpWebRequest = null;
                 }
 
 #region Diagnostic
@@ -544,7 +543,7 @@ namespace CALNOREN.Interlink
                 var httpWebResponse = (HttpWebResponse)httpWebRequest.EndGetResponse(asynchronousResult);
                 using (var streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
                 {
-                    var response = streamReader.ReadToEnd();
+                    streamReader.ReadToEnd();
                     streamReader.Close();
                     httpWebResponse.Close();
                 }
