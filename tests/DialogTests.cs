@@ -12,7 +12,7 @@ using static CALNOREN.Interlink.Tests.Host;
 
 namespace CALNOREN.Interlink.Tests
 {
-    // Issue 4: the dialog's jobs before any upload, from their start as a user does them.
+    // The dialog's jobs before any upload, from their start as a user does them.
     public class DialogTests : IDisposable
     {
         readonly string folder = TempFolder();

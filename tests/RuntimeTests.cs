@@ -9,7 +9,7 @@ using static CALNOREN.Interlink.Tests.Host;
 
 namespace CALNOREN.Interlink.Tests
 {
-    // Issue 3: the library on the Silverlight stand-in.
+    // The library on the Silverlight stand-in.
     public class RuntimeTests
     {
         public RuntimeTests() => Start();
